@@ -1,0 +1,6 @@
+public class PatchManifest
+{
+    public int version;
+    public string release;
+    public PatchFile[] files;
+}

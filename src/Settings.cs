@@ -1,0 +1,4 @@
+public class Settings
+{
+    public string updateUrl;
+}
