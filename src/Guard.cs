@@ -33,7 +33,7 @@ public static class Guard
         bool loginAssets = path == "maps/lobby.unr" || path == "systextures/LegadoLogin.utx" || path == "systextures/L2Font-e.utx" || path == "systextures/l2font.utx" || path == "systextures/LegadoBanners.utx" || Regex.IsMatch(path, @"^systextures/sp_(32b|256)_(0[1-9]|1[01])\.bmp$");
         if(!clientFile && !chatFont && !gameGuard && !loginAssets) throw new InvalidDataException("El parche solo puede actualizar los archivos del cliente y las fuentes autorizadas.");
         string combined = Path.GetFullPath(Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar)));
-        if(!combined.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Ruta fuera del cliente.");
+        if(!combined.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Ruta fuera del cliente.");
         for(string item = combined; item != null && item.StartsWith(Path.GetFullPath(root), StringComparison.OrdinalIgnoreCase); item = Path.GetDirectoryName(item)) {
             if((File.Exists(item) || Directory.Exists(item)) && (File.GetAttributes(item) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("No se actualizan enlaces de archivos o carpetas.");
         }

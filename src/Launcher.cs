@@ -426,7 +426,7 @@ public class Launcher : Form
             return 0;
         }
         catch (Exception ex) { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pruebas-instalacion.txt"), ex.ToString()); return 1; }
-        finally { string parent = Path.GetDirectoryName(Path.GetFullPath(temp)).TrimEnd('\\'); string fullTemp = Path.GetFullPath(Path.GetTempPath()); if (parent == fullTemp.TrimEnd('\\') && Path.GetFileName(temp).StartsWith("l2legado-test-")) Directory.Delete(temp, true); }
+        finally { string parent = Path.GetDirectoryName(Path.GetFullPath(temp)).TrimEnd(Path.DirectorySeparatorChar); string fullTemp = Path.GetFullPath(Path.GetTempPath()); if (parent == fullTemp.TrimEnd(Path.DirectorySeparatorChar) && Path.GetFileName(temp).StartsWith("l2legado-test-")) Directory.Delete(temp, true); }
     }
     private static int SelfTest()
     {
@@ -469,7 +469,7 @@ public class Launcher : Form
             return 0;
         }
         catch (Exception ex) { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pruebas.txt"), ex.ToString()); return 1; }
-        finally { string parent = Path.GetDirectoryName(Path.GetFullPath(temp)).TrimEnd('\\'); string fullTemp = Path.GetFullPath(Path.GetTempPath()); if (parent == fullTemp.TrimEnd('\\') && Path.GetFileName(temp).StartsWith("l2legado-test-")) Directory.Delete(temp, true); }
+        finally { string parent = Path.GetDirectoryName(Path.GetFullPath(temp)).TrimEnd(Path.DirectorySeparatorChar); string fullTemp = Path.GetFullPath(Path.GetTempPath()); if (parent == fullTemp.TrimEnd(Path.DirectorySeparatorChar) && Path.GetFileName(temp).StartsWith("l2legado-test-")) Directory.Delete(temp, true); }
     }
 
     private PatchFile Single(string name)
