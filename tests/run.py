@@ -19,8 +19,12 @@ def start(args, cwd=None, env=None):
 
 def end(process):
     if process.poll() is None:
-        process.kill()
-        process.wait()
+        process.terminate()
+        try:
+            process.wait(10)
+        except subprocess.TimeoutExpired:
+            process.kill()
+            process.wait()
 
 
 def wait_for(condition, seconds=30, what="condition"):
@@ -225,6 +229,49 @@ def test_http_origin_installs_nothing():
     assert os.listdir(os.path.join(folder, "system")) == []
 
 
+def display_tool(option_ini=True):
+    """The display tool in a client folder whose system/ holds the client stand-in, with the Windows API stand-in loaded."""
+    folder = client_folder()
+    shutil.copy(os.path.join(ROOT, "run", "published", "system", "L2.exe"), os.path.join(folder, "system"))
+    if option_ini:
+        shutil.copy(os.path.join(ROOT, "run", "published", "system", "Option.ini"), os.path.join(folder, "system"))
+    shutil.copy(os.path.join(DISPLAY_TOOL, "DisplayTest.exe"), folder)
+    env = dict(os.environ, LD_LIBRARY_PATH=os.path.join(ROOT, "run"), LD_PRELOAD=os.path.join(ROOT, "run", "libuser32.dll.so"))
+    return folder, env
+
+
+def test_display_self_test():
+    folder, env = display_tool()
+    assert subprocess.run(["mono", os.path.join(folder, "DisplayTest.exe"), "--self-test"], env=env, timeout=120).returncode == 0
+    assert open(os.path.join(folder, "pruebas-pantalla.txt")).read().startswith("OK")
+
+
+def test_iniciar_juego_configures_and_starts_the_client_in_each_mode():
+    for down, size in ((0, (1024, 768)), (1, (984, 688))):
+        folder, env = display_tool()
+        tool = start(["mono", os.path.join(folder, "DisplayTest.exe")], env=env)
+        for _ in range(down):
+            xdotool("key", "--window", window("L2 Valsalor | Pantalla"), "Down")
+        click("L2 Valsalor | Pantalla", 255, 150)
+        wait_for(lambda: client_processes(folder), 30, "the client")
+        for pid in client_processes(folder):
+            os.kill(pid, 9)
+        end(tool)
+        original = read(ROOT, "run/published/system/Option.ini").decode().splitlines()
+        lines = read(folder, "system/Option.ini").decode().splitlines()
+        assert ["GamePlayViewportX=%d" % size[0], "GamePlayViewportY=%d" % size[1], "StartupFullScreen=False"] == sorted(set(lines) - set(original))
+        assert [l for l in original if l.split("=")[0] not in ("GamePlayViewportX", "GamePlayViewportY", "StartupFullScreen")] == [l for l in lines if l.split("=")[0] not in ("GamePlayViewportX", "GamePlayViewportY", "StartupFullScreen")]
+        assert read(folder, "system/Option.ini.antes-pantalla-valsalor").decode().splitlines() == original
+
+
+def test_iniciar_juego_without_option_ini_starts_no_client():
+    folder, env = display_tool(option_ini=False)
+    start(["mono", os.path.join(folder, "DisplayTest.exe")], env=env)
+    click("L2 Valsalor | Pantalla", 255, 150)
+    time.sleep(5)
+    assert client_processes(folder) == []
+
+
 def free_display():
     number = 90
     while os.path.exists("/tmp/.X%d-lock" % number):
@@ -237,10 +284,10 @@ def main():
     os.environ["DISPLAY"] = free_display()
     start(["Xvfb", os.environ["DISPLAY"], "-screen", "0", "1024x768x24", "-nolisten", "tcp"])
     time.sleep(2)
-    server()
     tests = [(name, test) for name, test in globals().items() if name.startswith("test_")]
     passed = failed = 0
     try:
+        server()
         for name, test in tests:
             before = len(started)
             try:
