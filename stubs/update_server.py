@@ -4,12 +4,12 @@
 # files, /updates/manifest.sig signs it (RSA-SHA256, PKCS#1 v1.5, stubs/privada.pem), and
 # /updates/files/<path> serves that folder's files as they are on disk. Accepts and closes TCP on
 # 127.0.0.1:2106 and :7777. At start it maps the name to 127.0.0.1 in /etc/hosts and makes Mono
-# trust its certificate (cert-sync --user). Usage: update_server.py PUBLISHED_FOLDER
+# trust its self-signed certificate, stubs/update-server.pem (cert-sync --user).
+# Usage: update_server.py PUBLISHED_FOLDER
 import hashlib, http.server, json, os, socket, ssl, subprocess, sys, threading, urllib.parse
 
 HOST = "updates.server.example"
 HERE = os.path.dirname(os.path.abspath(__file__))
-STATE = os.path.join(os.path.dirname(HERE), "run")
 PRESERVE = {"system/Option.ini", "system/user.ini", "system/WindowsInfo.ini", "system/C4Chat.ini", "system/s_info.ini", "system/chatfilter.ini"}
 
 
@@ -25,19 +25,13 @@ def manifest(folder):
     return json.dumps({"version": 1, "release": "stand-in", "files": files}).encode()
 
 
-def certificate():
-    cert, key = os.path.join(STATE, "update-server.pem"), os.path.join(STATE, "update-server.key")
-    if not os.path.exists(cert):
-        os.makedirs(STATE, exist_ok=True)
-        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=" + HOST,
-                        "-addext", "subjectAltName=DNS:" + HOST, "-addext", "basicConstraints=critical,CA:TRUE",
-                        "-keyout", key, "-out", cert], check=True, capture_output=True)
-    subprocess.run(["cert-sync", "--quiet", "--user", cert], check=True)
+def trust():
+    """Makes Mono trust the stand-in's certificate and maps its name to this machine."""
+    subprocess.run(["cert-sync", "--quiet", "--user", os.path.join(HERE, "update-server.pem")], check=True)
     hosts = open("/etc/hosts").read()
     if not any(line.split()[1:2] == [HOST] for line in hosts.splitlines() if not line.startswith("#")):
         with open("/etc/hosts", "a") as f:
             f.write("127.0.0.1 " + HOST + "\n")
-    return cert, key
 
 
 def game_port(port):
@@ -68,12 +62,12 @@ def main(folder):
             self.end_headers()
             self.wfile.write(data)
 
-    cert, key = certificate()
+    trust()
     for port in (2106, 7777):
         threading.Thread(target=game_port, args=(port,), daemon=True).start()
     server = http.server.ThreadingHTTPServer(("127.0.0.1", 443), Handler)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(cert, key)
+    context.load_cert_chain(os.path.join(HERE, "update-server.pem"), os.path.join(HERE, "update-server.key"))
     server.socket = context.wrap_socket(server.socket, server_side=True)
     print("listening", flush=True)
     server.serve_forever()
