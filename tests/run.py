@@ -81,9 +81,9 @@ def installed(folder, paths):
     return all(os.path.exists(os.path.join(folder, p)) and read(folder, p) == read(server(), p) for p in paths)
 
 
-def updater(settings=True):
+def updater():
     server()
-    folder = client_folder(settings)
+    folder = client_folder()
     start(["mono", os.path.join(folder, "Launcher.exe")], cwd=folder)
     window("Actualizador 2.4")
     return folder
@@ -109,15 +109,14 @@ def client_processes(folder):
     return found
 
 
-def client_folder(settings=True):
-    """A client's main folder holding the updater exe (and its settings file) as a player has it."""
+def client_folder():
+    """A client's main folder holding the updater exe and its settings file, as a player has it."""
     folder = tempfile.mkdtemp(prefix="valsalor-client-")
     folders.append(folder)
     for name in ("textures", "maps", "animations", "system"):
         os.mkdir(os.path.join(folder, name))
     for name in os.listdir(LAUNCHER):
-        if settings or name != "actualizador.json":
-            shutil.copy(os.path.join(LAUNCHER, name), folder)
+        shutil.copy(os.path.join(LAUNCHER, name), folder)
     return folder
 
 
@@ -128,11 +127,9 @@ def test_updater_self_test():
 
 
 def test_updater_window_opens():
-    folder = client_folder()
-    updater = start(["mono", os.path.join(folder, "Launcher.exe")], cwd=folder)
-    window("Actualizador 2.4")
+    updater()
     time.sleep(2)
-    assert updater.poll() is None
+    assert started[-1].poll() is None
 
 
 def test_display_tool_window_opens():
