@@ -21,8 +21,7 @@ def manifest(folder):
             data = open(full, "rb").read()
             path = os.path.relpath(full, folder).replace(os.sep, "/")
             files.append({"path": path, "sha256": hashlib.sha256(data).hexdigest(), "size": len(data), "preserve": path in PRESERVE})
-    files.sort(key=lambda f: f["path"])
-    return json.dumps({"version": 1, "release": "stand-in", "files": files}).encode()
+    return sorted(files, key=lambda f: f["path"])
 
 
 def trust():
@@ -41,9 +40,10 @@ def game_port(port):
 
 
 def main(folder):
-    body = manifest(folder)
+    files = manifest(folder)
+    body = json.dumps({"version": 1, "release": "stand-in", "files": files}).encode()
     signature = subprocess.run(["openssl", "dgst", "-sha256", "-sign", os.path.join(HERE, "privada.pem")], input=body, capture_output=True, check=True).stdout
-    published = {f["path"] for f in json.loads(body)["files"]}
+    published = {f["path"] for f in files}
 
     class Handler(http.server.BaseHTTPRequestHandler):
         def do_GET(self):

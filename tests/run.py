@@ -60,7 +60,8 @@ def read(folder, path):
 
 
 def server():
-    """Starts the update-server stand-in once, on a copy of the published files that tests may change."""
+    """Starts the update-server stand-in once (main does, before the tests), on a copy of the published
+    files that tests may change; returns that copy."""
     global published
     if published is None:
         if socket.socket().connect_ex(("127.0.0.1", 443)) == 0:
@@ -82,7 +83,6 @@ def installed(folder, paths):
 
 
 def updater():
-    server()
     folder = client_folder()
     start(["mono", os.path.join(folder, "Launcher.exe")], cwd=folder)
     window("Actualizador 2.4")
@@ -107,6 +107,13 @@ def client_processes(folder):
         except OSError:
             pass
     return found
+
+
+def end_client(folder):
+    """Waits for the client stand-in started from this folder, then ends it by its id."""
+    wait_for(lambda: client_processes(folder), 30, "the client")
+    for pid in client_processes(folder):
+        os.kill(pid, 9)
 
 
 def client_folder():
@@ -173,9 +180,7 @@ def test_reparar_installs_what_a_bad_download_left_pending():
 def test_jugar_sets_windowed_mode_and_starts_the_client():
     folder = installed_updater()
     click("Actualizador 2.4", 655, 532)
-    wait_for(lambda: client_processes(folder), 30, "the client")
-    for pid in client_processes(folder):
-        os.kill(pid, 9)
+    end_client(folder)
     lines = read(folder, "system/Option.ini").decode().splitlines()
     assert "StartupFullScreen=False" in lines and "StartupFullScreen=True" not in lines
     assert [l for l in lines if not l.startswith("StartupFullScreen")] == [l for l in read(server(), "system/Option.ini").decode().splitlines() if not l.startswith("StartupFullScreen")]
@@ -208,7 +213,6 @@ def test_restaurar_ajustes_restores_settings_with_backups():
 
 
 def test_online_and_install_modes():
-    server()
     folder = client_folder()
     for mode, result in (("--test-online", "pruebas-online.txt"), ("--test-install", "pruebas-instalacion.txt")):
         assert subprocess.run(["mono", os.path.join(folder, "Launcher.exe"), mode], timeout=300).returncode == 0
@@ -216,7 +220,6 @@ def test_online_and_install_modes():
 
 
 def test_http_origin_installs_nothing():
-    server()
     folder = client_folder()
     with open(os.path.join(folder, "actualizador.json"), "w") as f:
         f.write('{ "updateUrl": "http://updates.server.example/updates/" }')
@@ -250,9 +253,7 @@ def test_iniciar_juego_configures_and_starts_the_client_in_each_mode():
         for _ in range(down):
             xdotool("key", "--window", window("L2 Valsalor | Pantalla"), "Down")
         click("L2 Valsalor | Pantalla", 255, 150)
-        wait_for(lambda: client_processes(folder), 30, "the client")
-        for pid in client_processes(folder):
-            os.kill(pid, 9)
+        end_client(folder)
         end(tool)
         original = read(ROOT, "run/published/system/Option.ini").decode().splitlines()
         lines = read(folder, "system/Option.ini").decode().splitlines()
