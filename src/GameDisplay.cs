@@ -70,7 +70,7 @@ public static class GameDisplay {
   public static async Task Launch(string folder, bool borderless) {
     if (Process.GetProcessesByName("L2").Length > 0)
       throw new InvalidOperationException("Cerra el cliente abierto antes de cambiar el modo de pantalla.");
-    var screen = Screen.FromPoint(System.Windows.Forms.Cursor.Position);
+    var screen = Screen.FromPoint(Cursor.Position);
     // Borderless covers the whole monitor under the cursor. Windowed mode stays inside its working
     // area.
     var monitor = borderless ? screen.Bounds : screen.WorkingArea;

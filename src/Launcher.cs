@@ -343,7 +343,7 @@ public class Launcher : Form
             // neither is present the text is written back unchanged.
             if (Regex.IsMatch(text, "(?im)^StartupFullScreen\\s*=")) text = Regex.Replace(text, "(?im)^StartupFullScreen\\s*=.*$", "StartupFullScreen=False");
             else text = Regex.Replace(text, "(?im)^\\[Video\\]\\s*$", "[Video]\r\nStartupFullScreen=False");
-            File.WriteAllText(ini, text, System.Text.Encoding.ASCII);
+            File.WriteAllText(ini, text, Encoding.ASCII);
             // The working directory is system, so the game resolves its relative files from there.
             Process.Start(new ProcessStartInfo(Path.Combine(root, "system", "L2.exe")) { WorkingDirectory = Path.Combine(root, "system"), UseShellExecute = true });
         }
@@ -354,7 +354,7 @@ public class Launcher : Form
     public static int Main(string[] args)
     {
         // Set before any HttpClient is created so every request uses TLS 1.2.
-        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         // Each test mode returns 0 or 1 and writes its result file next to the executable instead
         // of opening the window.
         if (args.Length > 0 && args[0] == "--test-online") return OnlineTest();
