@@ -40,10 +40,10 @@ public static class GameDisplay {
         throw new IOException("No se pudo guardar la configuracion de pantalla.");
   }
 
-  public static bool Apply(IntPtr h, int process, Rectangle monitor, bool borderless, int width, int height) {
+  public static bool Apply(IntPtr h, int processId, Rectangle monitor, bool borderless, int width, int height) {
     uint pid; GetWindowThreadProcessId(h, out pid);
     // Refuses a window owned by any process other than the given one.
-    if ((int)pid != process) throw new InvalidOperationException("La ventana no pertenece al cliente iniciado.");
+    if ((int)pid != processId) throw new InvalidOperationException("La ventana no pertenece al cliente iniciado.");
     // Only the mask bits are toggled on the current styles, so all other style bits survive.
     int style = GetStyle(h, -16), ex = GetStyle(h, -20);
     Rect r;
