@@ -316,8 +316,7 @@ public class Launcher : Form
             if (currentManifest != null && Directory.Exists(systemFolder))
                 foreach (string dll in Directory.GetFiles(systemFolder, "*.dll"))
                     if (!currentManifest.files.Any(f => string.Equals(f.path, "system/" + Path.GetFileName(dll), StringComparison.OrdinalIgnoreCase))) lines.Add("DLL adicional (no modificada): " + Path.GetFileName(dll));
-            int[] services = new[] { 2106, 7777 };
-            foreach (var port in services)
+            foreach (var port in new[] { 2106, 7777 })
             {
                 status.Text = "Comprobando conexion al servidor...";
                 // The ports are probed on the update host's name.
