@@ -98,6 +98,11 @@ def installed_updater():
     return folder
 
 
+def without(lines, *keys):
+    """The ini lines whose key is none of keys."""
+    return [l for l in lines if l.split("=")[0] not in keys]
+
+
 def client_processes(folder):
     found = []
     for pid in filter(str.isdigit, os.listdir("/proc")):
@@ -183,7 +188,7 @@ def test_jugar_sets_windowed_mode_and_starts_the_client():
     end_client(folder)
     lines = read(folder, "system/Option.ini").decode().splitlines()
     assert "StartupFullScreen=False" in lines and "StartupFullScreen=True" not in lines
-    assert [l for l in lines if not l.startswith("StartupFullScreen")] == [l for l in read(server(), "system/Option.ini").decode().splitlines() if not l.startswith("StartupFullScreen")]
+    assert without(lines, "StartupFullScreen") == without(read(server(), "system/Option.ini").decode().splitlines(), "StartupFullScreen")
 
 
 def test_diagnostico_reports_hashes_missing_files_and_ports():
@@ -258,7 +263,8 @@ def test_iniciar_juego_configures_and_starts_the_client_in_each_mode():
         original = read(ROOT, "run/published/system/Option.ini").decode().splitlines()
         lines = read(folder, "system/Option.ini").decode().splitlines()
         assert ["GamePlayViewportX=%d" % size[0], "GamePlayViewportY=%d" % size[1], "StartupFullScreen=False"] == sorted(set(lines) - set(original))
-        assert [l for l in original if l.split("=")[0] not in ("GamePlayViewportX", "GamePlayViewportY", "StartupFullScreen")] == [l for l in lines if l.split("=")[0] not in ("GamePlayViewportX", "GamePlayViewportY", "StartupFullScreen")]
+        video = ("GamePlayViewportX", "GamePlayViewportY", "StartupFullScreen")
+        assert without(original, *video) == without(lines, *video)
         assert read(folder, "system/Option.ini.antes-pantalla-valsalor").decode().splitlines() == original
 
 
